@@ -42,9 +42,14 @@ namespace PluginPackageTool.Tests
             typeof(FenlelinVersion).Assembly.EntryPoint.Invoke(null, new object[] { args });
         }
 
+        static string ZipPath(string dir)
+        {
+            return Path.Combine(dir, "bin", Path.GetFileName(Path.GetDirectoryName(dir)) + ".zip");
+        }
+
         static string[] Entries(string dir)
         {
-            using (ZipArchive zip = ZipFile.OpenRead(Path.Combine(dir, "bin", Path.GetFileName(Path.GetDirectoryName(dir)) + ".zip")))
+            using (ZipArchive zip = ZipFile.OpenRead(ZipPath(dir)))
             {
                 return zip.Entries.Select(e => e.FullName).OrderBy(e => e, StringComparer.Ordinal).ToArray();
             }
@@ -91,7 +96,7 @@ namespace PluginPackageTool.Tests
             dir = Layout(name + "NoConfig", "PluginConfig.json", "bin/" + name + "NoConfig.zip");
             TargetInvocationException e = Assert.Throws<TargetInvocationException>(() => Run(dir));
             Assert.IsType<FileNotFoundException>(e.InnerException);
-            Assert.False(File.Exists(Path.Combine(dir, "bin", name + "NoConfig.zip")));
+            Assert.False(File.Exists(ZipPath(dir)));
         }
 
         public void Dispose()
