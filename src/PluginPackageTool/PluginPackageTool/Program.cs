@@ -23,27 +23,27 @@ namespace PluginPackageTool
                 }
             }
 
-            string tempFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(tempFile);
+            string tempFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(tempFolder);
 
             try
             {
                 // 拷贝 config
-                File.Copy(Path.Combine(path, "PluginConfig.json"), Path.Combine(tempFile, "PluginConfig.json"));
+                File.Copy(Path.Combine(path, "PluginConfig.json"), Path.Combine(tempFolder, "PluginConfig.json"));
 
                 if (File.Exists(Path.Combine(path, "LICENSE.txt")))
                 {
-                    File.Copy(Path.Combine(path, "LICENSE.txt"), Path.Combine(tempFile, "LICENSE.txt"));
-                    MakeFileNotReadOnly(Path.Combine(tempFile, "LICENSE.txt"));
+                    File.Copy(Path.Combine(path, "LICENSE.txt"), Path.Combine(tempFolder, "LICENSE.txt"));
+                    MakeFileNotReadOnly(Path.Combine(tempFolder, "LICENSE.txt"));
                 }
 
-                MakeFileNotReadOnly(Path.Combine(tempFile, "PluginConfig.json"));
+                MakeFileNotReadOnly(Path.Combine(tempFolder, "PluginConfig.json"));
 
                 // 拷贝 Resources
-                CopyFolder(Path.Combine(path, "Resources"), Path.Combine(tempFile, "Resources"));
+                CopyFolder(Path.Combine(path, "Resources"), Path.Combine(tempFolder, "Resources"));
 
                 // 拷贝 bin（排除不需要的 dll）
-                CopyFolder(Path.Combine(path, "bin"), Path.Combine(tempFile),
+                CopyFolder(Path.Combine(path, "bin"), Path.Combine(tempFolder),
                     new HashSet<string>() { "GrapeCity.Fenlelin.Plugin.dll", "Fenlelin.Commands.dll", "GrapeCity.Fenlelin.CellTypes.dll" });
 
 
@@ -59,7 +59,7 @@ namespace PluginPackageTool
                 }
 
                 ZipFile.CreateFromDirectory(
-                    tempFile,
+                    tempFolder,
                     zipFile
                 );
 
@@ -70,14 +70,14 @@ namespace PluginPackageTool
                         string dir = Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments);
                         dir = Path.Combine(dir, string.Format("FenlelinPlugin{0}", FenlelinVersion.MainVersionString), projectName);
 
-                        CopyFolder(tempFile, dir);
+                        CopyFolder(tempFolder, dir);
                     }
                 }
 
             }
             finally
             {
-                Directory.Delete(tempFile, true);
+                Directory.Delete(tempFolder, true);
             }
         }
 
