@@ -43,7 +43,7 @@ namespace PluginPackageTool
                 CopyFolder(Path.Combine(path, "Resources"), Path.Combine(tempFolder, "Resources"));
 
                 // 拷贝 bin（排除不需要的 dll）
-                CopyFolder(Path.Combine(path, "bin"), Path.Combine(tempFolder),
+                CopyFolder(Path.Combine(path, "bin"), tempFolder,
                     new HashSet<string>() { "GrapeCity.Fenlelin.Plugin.dll", "Fenlelin.Commands.dll", "GrapeCity.Fenlelin.CellTypes.dll" });
 
 
